@@ -43,7 +43,7 @@ public static class WintunDriver
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
     public static extern IntPtr WintunGetReadWaitEvent(IntPtr Session);
 
-    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(Dll, CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     public static extern IntPtr WintunReceivePacket(IntPtr Session, out int PacketSize);
 
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]

@@ -68,7 +68,7 @@ public sealed class P2PTunnel : IAsyncDisposable
         _localEndpoint = new IPEndPoint(IPAddress.Any, LocalPort);
 
         // STUN 探测公网映射地址
-        var publicEndpoints = await StunClient.QueryAllPublicEndpointsAsync(_udp, timeoutMs: 1000, ct: ct);
+        var publicEndpoints = await StunClient.QueryAllPublicEndpointsAsync(_udp, collectWindowMs: 1000, ct: ct);
         if (publicEndpoints.Count > 0)
         {
             _publicEndpoint = publicEndpoints[0];
