@@ -219,10 +219,14 @@ public sealed class P2PTunnel : IAsyncDisposable
                             var ackPayload = System.Text.Encoding.UTF8.GetBytes(MyPeerId ?? "");
                             var ackPkt = PacketProtocol.Build(PacketProtocol.MessageType.Ack, ackPayload);
                             await _udp.SendAsync(ackPkt, ackPkt.Length, r.RemoteEndPoint).ConfigureAwait(false);
-                            // 关键:双向互发 Hello,确保 NAT 打孔 + 让对端也能立即学到我们
-                            var hello = PacketProtocol.Build(PacketProtocol.MessageType.Hello,
-                                System.Text.Encoding.UTF8.GetBytes(MyPeerId ?? ""));
-                            await _udp.SendAsync(hello, hello.Length, r.RemoteEndPoint).ConfigureAwait(false);
+                            // 关键:尚未确认连接时双向互发 Hello,确保 NAT 打孔 + 让对端也能立即学到我们;
+                            // 已确认后只回 Ack,否则双方的 Hello 会互相回弹不止
+                            if (!peer.ConfirmedConnected)
+                            {
+                                var hello = PacketProtocol.Build(PacketProtocol.MessageType.Hello,
+                                    System.Text.Encoding.UTF8.GetBytes(MyPeerId ?? ""));
+                                await _udp.SendAsync(hello, hello.Length, r.RemoteEndPoint).ConfigureAwait(false);
+                            }
                         }
                         else
                         {
@@ -238,6 +242,8 @@ public sealed class P2PTunnel : IAsyncDisposable
                         {
                             peer.ActiveRemote = r.RemoteEndPoint;
                             peer.LastSeen = DateTime.UtcNow;
+                            // 首次确认连接时告知信令服务器(服务器转发 peer_connected 给房间其他成员)
+                            if (!peer.ConfirmedConnected) _ = _signaling.NotifyConnectedAsync(peer.PeerId, ct);
                             peer.ConfirmedConnected = true;
                             peer.UsingRelay = false; // P2P 直连成功,不再走中继
                         }
@@ -434,6 +440,7 @@ public sealed class P2PTunnel : IAsyncDisposable
                             var channelled = await turn.ChannelBindAsync(peer.PeerRelayedAddress, ct).ConfigureAwait(false);
                             if (!channelled) { Log?.Invoke("[tunnel] TURN ChannelBind 失败,中继无法建立"); return; }
                             peer.UsingRelay = true;
+                            if (!peer.ConfirmedConnected) _ = _signaling.NotifyConnectedAsync(peer.PeerId, ct);
                             peer.ConfirmedConnected = true;
                             Log?.Invoke($"[tunnel] peer {peer.PeerId} 已切换 TURN 中继,中继地址 {peer.PeerRelayedAddress}");
                         }

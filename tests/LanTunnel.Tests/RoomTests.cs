@@ -1,0 +1,85 @@
+using LanTunnel.Services;
+using Xunit;
+
+namespace LanTunnel.Tests;
+
+public class RoomTests : IAsyncLifetime
+{
+    private LanTunnel.Stubs.SignalingServer _server = null!;
+    private string _url = "";
+
+    public async Task InitializeAsync() => (_server, _url) = await Signaling.StartAsync();
+    public Task DisposeAsync() => _server.StopAsync();
+
+    [Fact]
+    public async Task CreateThenJoin_GivesEachMemberItsVirtualIp()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+        Assert.Equal("10.7.0.1", a.Service.LocalVirtualIp);
+        await using var b = await Member.StartAsync(_url, "r", "bob", create: false);
+        Assert.Equal(("10.7.0.2", "10.7.0.1"), (b.Service.LocalVirtualIp, b.Service.PeerVirtualIp));
+        Assert.Equal(["alice"], (await b.WaitAsync<JoinedRoom>()).Names);
+    }
+
+    [Fact]
+    public async Task TwoMembers_ConnectDirectly_ChatAndSeeTheOtherLeave()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+        var b = await Member.StartAsync(_url, "r", "bob", create: false);
+
+        var seen = await a.WaitAsync<TunnelService.PeerStatus>(s => s.Connected && s.LatencyMs >= 0);
+        Assert.Equal(("bob", "10.7.0.2", false), (seen.PeerId, seen.VirtualIp, seen.UsingRelay));
+        await b.WaitAsync<TunnelService.PeerStatus>(s => s.PeerId == "alice" && s.Connected && s.LatencyMs >= 0);
+
+        await b.Service.SendChatAsync("你好");
+        Assert.Equal(new Chat("bob", "你好"), await a.WaitAsync<Chat>());
+
+        await b.DisposeAsync();
+        await a.WaitAsync<Removed>(r => r.PeerId == "bob");
+    }
+
+    [Fact]
+    public async Task ServerRestart_ReconnectsThenEvictsWhenTheRoomIsGone()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+        var port = new Uri(_url).Port;
+        await _server.StopAsync();
+        await a.WaitAsync<ServerLost>();
+        (_server, _) = await Signaling.StartAsync(port);
+
+        await a.WaitAsync<ServerBack>();
+        Assert.Contains("房间已不存在", (await a.WaitAsync<Evicted>()).Reason);
+    }
+
+    [Fact]
+    public async Task Kick_EvictsAndBansTheName_CloseEvictsEveryone()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+        await using var b = await Member.StartAsync(_url, "r", "bob", create: false);
+
+        Assert.Equal("ok", _server.Command("kick r bob"));
+        Assert.Equal("你已被管理员移出房间", (await b.WaitAsync<Evicted>()).Reason);
+        await a.WaitAsync<Removed>(r => r.PeerId == "bob");
+        var banned = await Assert.ThrowsAsync<InvalidOperationException>(() => Member.StartAsync(_url, "r", "bob", create: false));
+        Assert.Equal(TunnelService.FriendlyError("banned"), banned.Message);
+
+        Assert.Equal("ok", _server.Command("close r"));
+        Assert.Equal("房间已被管理员解散", (await a.WaitAsync<Evicted>()).Reason);
+    }
+
+    [Fact]
+    public async Task JoinErrors_ThrowTheFriendlyText_AndRoomExistsFallsBackToJoin()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+
+        var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() => Member.StartAsync(_url, "r", "bob", create: false, password: "x"));
+        Assert.Equal("房间密码错误", wrong.Message);
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => Member.StartAsync(_url, "nope", "bob", create: false));
+        Assert.Equal("房间不存在,请确认房间名是否正确", missing.Message);
+        var exists = await Assert.ThrowsAsync<InvalidOperationException>(() => Member.StartAsync(_url, "r", "bob", create: true));
+        Assert.Equal(TunnelService.FriendlyError("room_exists"), exists.Message);
+
+        await using var b = await Member.StartAsync(_url, "r", "bob", create: true, fallback: true);
+        Assert.Equal("10.7.0.2", b.Service.LocalVirtualIp);
+    }
+}
