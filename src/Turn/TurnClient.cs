@@ -380,7 +380,7 @@ public sealed class TurnClient : IAsyncDisposable
                         // The fallback path: when server can't send peer→client ChannelData
                         // (no permission / no channel state), it uses Data Indication instead.
                         var peerAddr = ParseXorPeerAddressAttr(buf) ?? result.RemoteEndPoint;
-                        var data = ParseAttribute(buf, 0x000F);
+                        var data = ParseAttribute(buf, 0x0013);
                         if (data is not null)
                             OnDataReceived?.Invoke(peerAddr, data);
                     }
