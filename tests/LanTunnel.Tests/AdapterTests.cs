@@ -33,13 +33,18 @@ public class AdapterTests
         await using var b = new P2PTunnel(signaling) { MyPeerId = "bob" };
         await b.StartAsync();
         b.AddPeer("alice", 0, []);
+        var reported = new TaskCompletionSource<SignalingEvent>();
         _ = Task.Run(async () =>
         {
             await foreach (var e in signaling.Incoming.ReadAllAsync())
                 if (e.EventType == SignalingEvent.Kind.Candidates) b.AddPeer(e.From!, e.FromIndex ?? 0, e.Endpoints!);
+                else if (e.EventType == SignalingEvent.Kind.PeerConnected) reported.TrySetResult(e);
         });
         await a.WaitAsync<TunnelService.PeerStatus>(s => s.Connected);
         for (var i = 0; i < 100 && !b.Peers["alice"].ConfirmedConnected; i++) await Task.Delay(100);
+        // A 首次确认连接时经信令服务器报告
+        var report = await reported.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(("alice", "bob"), (report.PeerId, report.With));
 
         using var game = new UdpClient(new IPEndPoint(A, 0)) { EnableBroadcast = true };
         await game.SendAsync("to b"u8.ToArray(), new IPEndPoint(B, 7777));
