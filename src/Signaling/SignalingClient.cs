@@ -220,7 +220,7 @@ public sealed class SignalingClient : IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
-            return;
+            if (ct.IsCancellationRequested) return; // 否则是 Abort() 打断了接收,按断线处理
         }
         catch (WebSocketException ex)
         {

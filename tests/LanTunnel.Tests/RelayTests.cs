@@ -116,7 +116,7 @@ public class RelayTests
         var (server, url) = await Signaling.StartAsync();
         await using var a = await Member.StartAsync(url, "relay", "alice", create: true, turn: Coturn.Settings);
         var port = a.Service.LocalUdpPort;
-        Nft($"table inet lantunnel_test {{\n chain input {{\n type filter hook input priority 0;\n udp dport {port} drop\n udp sport {port} drop\n }}\n}}\n");
+        Signaling.Nft($"table inet lantunnel_test {{\n chain input {{\n type filter hook input priority 0;\n udp dport {port} drop\n udp sport {port} drop\n }}\n}}\n");
         try
         {
             await using var b = await Member.StartAsync(url, "relay", "bob", create: false, turn: Coturn.Settings);
@@ -126,7 +126,7 @@ public class RelayTests
         }
         finally
         {
-            Nft("delete table inet lantunnel_test");
+            Signaling.Nft("delete table inet lantunnel_test");
             await server.StopAsync();
         }
     }
@@ -146,14 +146,5 @@ public class RelayTests
         {
             StunClient.PublicServers[0] = saved;
         }
-    }
-
-    private static void Nft(string script)
-    {
-        using var nft = Process.Start(new ProcessStartInfo("nft", "-f -") { RedirectStandardInput = true })!;
-        nft.StandardInput.Write(script);
-        nft.StandardInput.Close();
-        nft.WaitForExit();
-        Assert.Equal(0, nft.ExitCode);
     }
 }

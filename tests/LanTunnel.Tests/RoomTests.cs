@@ -52,6 +52,23 @@ public class RoomTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SilentServerLink_HeartbeatAbortReconnects()
+    {
+        await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+        var port = new Uri(_url).Port;
+        Signaling.Nft($"table inet lantunnel_test {{\n chain input {{\n type filter hook input priority 0;\n tcp dport {port} drop\n tcp sport {port} drop\n }}\n}}\n");
+        try
+        {
+            await a.WaitAsync<ServerLost>(seconds: 25);
+        }
+        finally
+        {
+            Signaling.Nft("delete table inet lantunnel_test");
+        }
+        await a.WaitAsync<ServerBack>();
+    }
+
+    [Fact]
     public async Task Kick_EvictsAndBansTheName_CloseEvictsEveryone()
     {
         await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
