@@ -225,6 +225,7 @@ public sealed class TurnClient : IAsyncDisposable
         await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
 
         var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
+        resp = await RetryOnStaleNonceAsync(resp, 0x0008, attrs, ct).ConfigureAwait(false);
         if (resp is null) { Log?.Invoke("[turn] CreatePermission 无响应(超时)"); return false; }
         var msgType = ParseMessageType(resp);
         // 0x0108 is CreatePermission success; anything else, including an empty buffer, goes
@@ -240,20 +241,20 @@ public sealed class TurnClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// These maps are plain dictionaries written by bind and read by the receive loop on another
-    /// thread.
+    /// Written by bind and read by the receive loop and concurrent sends on other threads, so these
+    /// maps are concurrent dictionaries.
     /// </summary>
-    private readonly Dictionary<IPEndPoint, ushort> _peerToChannel = new();
-    private readonly Dictionary<ushort, IPEndPoint> _channelToPeer = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<IPEndPoint, ushort> _peerToChannel = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<ushort, IPEndPoint> _channelToPeer = new();
     private readonly System.Collections.Concurrent.ConcurrentDictionary<IPEndPoint, DateTime> _bindCooldown = new();
     private readonly CancellationTokenSource _cts = new();
-    // Dedicated queue for STUN responses (TxID-matched).  The recv loop writes STUN
-    // responses here and ReceiveWithRetryAsync reads from it when IsAllocated is true.
-    private readonly System.Threading.Channels.Channel<byte[]> _stunResponseQueue =
-        System.Threading.Channels.Channel.CreateBounded<byte[]>(new System.Threading.Channels.BoundedChannelOptions(64)
-        {
-            FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest,
-        });
+    // STUN responses after allocation, keyed by transaction id.  The recv loop completes the
+    // entry of each response and ReceiveWithRetryAsync awaits its own when IsAllocated is true,
+    // whichever of the two comes first.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, TaskCompletionSource<byte[]>> _stunResponses = new();
+
+    private TaskCompletionSource<byte[]> StunResponse(string txnKey)
+        => _stunResponses.GetOrAdd(txnKey, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
 
     /// <summary>
     /// Performs ChannelBind so we can exchange framed data with
@@ -261,30 +262,33 @@ public sealed class TurnClient : IAsyncDisposable
     /// run a TURN client — once bound, raw UDP traffic from that peer (their
     /// own TURN client, or any UDP source) is relayed via the channel.
     /// </summary>
-    public async Task<bool> ChannelBindAsync(IPEndPoint peer, CancellationToken ct = default)
+    public async Task<bool> ChannelBindAsync(IPEndPoint peer, CancellationToken ct = default, bool renew = false)
     {
         if (!IsAllocated) return false;
-        // Already-bound peers return at once without a new transaction.
-        if (_peerToChannel.TryGetValue(peer, out var ch0)) return true;
+        // Already-bound peers return at once without a new transaction, unless the refresh loop
+        // renews their binding.
+        if (_peerToChannel.TryGetValue(peer, out var ch0) && !renew) return true;
 
-        // Assign sequential channel numbers per RFC 5766 (0x4000-0x7FFF range)
-        var channel = (ushort)_nextChannel;
-        // The number is consumed even if the bind fails, so failures also use up channel numbers.
-        _nextChannel++;
+        // Assign sequential channel numbers per RFC 5766 (0x4000-0x7FFF range); a renewal keeps its
+        // number.  Binds to different peers run concurrently, so the number is taken atomically, and
+        // it is consumed even if the bind fails, so failures also use up channel numbers.
+        var channel = ch0 != 0 ? ch0 : (ushort)(Interlocked.Increment(ref _nextChannel) - 1);
 
         var txnId = new byte[12];
         RandomNumberGenerator.Fill(txnId);
         var channelAttr = new byte[4];
         BinaryPrimitives.WriteUInt16BigEndian(channelAttr, channel);
 
-        var req = BuildAuthMessage(0x0009, txnId, new List<(ushort type, byte[] value)>
+        var attrs = new List<(ushort type, byte[] value)>
         {
             ((ushort)0x000C, channelAttr),
             ((ushort)0x0012, EncodeXorPeerAddress(peer))
-        });
+        };
+        var req = BuildAuthMessage(0x0009, txnId, attrs);
         await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
 
         var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
+        resp = await RetryOnStaleNonceAsync(resp, 0x0009, attrs, ct).ConfigureAwait(false);
         // 0x0109 is ChannelBind success; the maps are filled only after the server accepts, so the
         // receive loop never maps an unconfirmed channel.
         if (resp is not null && ParseMessageType(resp) == 0x0109)
@@ -348,7 +352,11 @@ public sealed class TurnClient : IAsyncDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                var result = await _udp.ReceiveAsync(ct).ConfigureAwait(false);
+                UdpReceiveResult result;
+                // Windows reports an ICMP unreachable for an earlier send as a reset on the next
+                // receive; it ends only that receive, not the loop.
+                try { result = await _udp.ReceiveAsync(ct).ConfigureAwait(false); }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 // Relayed traffic and STUN responses only ever arrive from the TURN server.
                 if (!result.RemoteEndPoint.Equals(_server)) continue;
                 var buf = result.Buffer;
@@ -387,14 +395,14 @@ public sealed class TurnClient : IAsyncDisposable
                     else
                     {
                         // Everything else (STUN response for Allocate/CreatePermission/ChannelBind/Refresh)
-                        // goes to the shared queue so ReceiveWithRetryAsync can match by transaction id.
-                        _stunResponseQueue.Writer.TryWrite(buf);
+                        // completes the entry of its transaction id, which ReceiveWithRetryAsync awaits.
+                        if (buf.Length >= 20) StunResponse(Convert.ToHexString(buf, 8, 12)).TrySetResult(buf);
                     }
                 }
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception) { }
+        catch (Exception ex) { Log?.Invoke($"[turn] 接收循环异常退出: {ex.Message}"); }
     }
 
     private async Task RefreshLoopAsync(CancellationToken ct)
@@ -403,18 +411,21 @@ public sealed class TurnClient : IAsyncDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                // Refreshing every 5 minutes stays inside the 600s lifetime requested below.
-                await Task.Delay(TimeSpan.FromMinutes(5), ct).ConfigureAwait(false);
+                // Refreshing every 4 minutes stays inside the 600s lifetime requested below and the
+                // server's fixed 300s permission lifetime.
+                await Task.Delay(TimeSpan.FromMinutes(4), ct).ConfigureAwait(false);
                 var txnId = new byte[12];
                 RandomNumberGenerator.Fill(txnId);
                 var lifetimeVal = new byte[4];
                 BinaryPrimitives.WriteUInt32BigEndian(lifetimeVal, 600); // 10 min
-                var req = BuildAuthMessage(0x0004, txnId, new List<(ushort type, byte[] value)>
+                var attrs = new List<(ushort type, byte[] value)>
                 {
                     ((ushort)0x000D, lifetimeVal) // LIFETIME = 600
-                });
+                };
+                var req = BuildAuthMessage(0x0004, txnId, attrs);
                 await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
                 var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
+                resp = await RetryOnStaleNonceAsync(resp, 0x0004, attrs, ct).ConfigureAwait(false);
                 // Only an explicit 0x0114 error is logged; a timeout is ignored and retried next
                 // cycle.
                 if (resp is not null && ParseMessageType(resp) == 0x0114)
@@ -422,6 +433,10 @@ public sealed class TurnClient : IAsyncDisposable
                     var err = ParseErrorCode(resp);
                     Log?.Invoke($"[turn] Refresh 失败: {err.code} {err.reason}(中继可能在几分钟后失效)");
                 }
+                // Channel bindings (600s) and their peers' permissions (300s) expire on their own;
+                // binding a channel again refreshes both (RFC 5766 §11).
+                foreach (var peer in _peerToChannel.Keys)
+                    await ChannelBindAsync(peer, ct, renew: true).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
@@ -540,26 +555,30 @@ public sealed class TurnClient : IAsyncDisposable
             }
         }
         // Post-allocation: RecvLoop is the one calling udp.ReceiveAsync, so we
-        // cannot compete for UDP datagrams.  Read from the STUN response queue
-        // populated by RecvLoopAsync instead (which already writes STUN responses
-        // to _stunResponseQueue when IsAllocated is true).
-        while (true)
-        {
-            var remaining = (int)(deadline - Environment.TickCount64);
-            if (remaining <= 0) return null;
-            using var rcts = new CancellationTokenSource(remaining);
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(rcts.Token, ct);
-            try
-            {
-                var buf = await _stunResponseQueue.Reader.ReadAsync(linked.Token).ConfigureAwait(false);
-                // Non-matching replies are consumed and lost, so concurrent transactions can take
-                // each other's answers.
-                if (TxnMatches(buf, txnId))
-                    return buf;
-                // mismatch — ignore and keep waiting
-            }
-            catch { return null; }
-        }
+        // cannot compete for UDP datagrams.  Await this transaction's own entry,
+        // completed by RecvLoopAsync, so concurrent transactions never take each
+        // other's answers.
+        var key = Convert.ToHexString(txnId);
+        try { return await StunResponse(key).Task.WaitAsync(TimeSpan.FromMilliseconds(timeoutMs), ct).ConfigureAwait(false); }
+        catch { return null; }
+        finally { _stunResponses.TryRemove(key, out _); }
+    }
+
+    /// <summary>
+    /// A 438 Stale Nonce reply carries the server's new nonce: it is stored and the request sent once
+    /// more, signed with it.  Any other reply is returned as it is.
+    /// </summary>
+    private async Task<byte[]?> RetryOnStaleNonceAsync(byte[]? resp, ushort msgType,
+        List<(ushort type, byte[] value)> attrs, CancellationToken ct)
+    {
+        if (resp is null || ParseErrorCode(resp).code != 438 || ParseAttribute(resp, 0x0015) is not { } nonce)
+            return resp;
+        _serverNonce = nonce;
+        var txnId = new byte[12];
+        RandomNumberGenerator.Fill(txnId);
+        var req = BuildAuthMessage(msgType, txnId, attrs);
+        await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
+        return await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
     }
 
     private static bool TxnMatches(byte[] buf, byte[] txnId)

@@ -97,6 +97,45 @@ public class RelayTests
     }
 
     [Fact]
+    public async Task LostRequest_DoesNotTakeTheReplyOfAConcurrentBind()
+    {
+        await using var a = Client();
+        await a.AllocateAsync();
+        // 丢弃发往服务器的 CreatePermission(0x0008)请求,它的等待与随后的 ChannelBind 同时进行
+        Signaling.Nft("table inet lantunnel_test {\n chain input {\n type filter hook input priority 0;\n udp dport 3478 @th,64,16 0x0008 drop\n }\n}\n");
+        try
+        {
+            var lost = a.CreatePermissionAsync(new IPEndPoint(IPAddress.Loopback, 50000));
+            Assert.True(await a.ChannelBindAsync(new IPEndPoint(IPAddress.Loopback, 50001)));
+            Assert.False(await lost);
+        }
+        finally
+        {
+            Signaling.Nft("delete table inet lantunnel_test");
+        }
+    }
+
+    /// <summary>按 turnserver.conf,通道绑定 280 秒、nonce 60 秒后过期;约 5 分钟。</summary>
+    [Fact]
+    public async Task Channels_OutliveTheirLifetime_AcrossAStaleNonce()
+    {
+        await using var a = Client();
+        await using var b = Client();
+        var ra = (await a.AllocateAsync())!;
+        var rb = (await b.AllocateAsync())!;
+        var toA = Received(a);
+        var toB = Received(b);
+        Assert.True(await a.CreatePermissionAsync(rb) && await a.ChannelBindAsync(rb));
+        Assert.True(await b.CreatePermissionAsync(ra) && await b.ChannelBindAsync(ra));
+
+        await Task.Delay(TimeSpan.FromSeconds(290));
+        await a.SendToPeerAsync(rb, Encoding.UTF8.GetBytes("ping"));
+        Assert.Equal($"{ra} ping", await NextAsync(toB));
+        await b.SendToPeerAsync(ra, Encoding.UTF8.GetBytes("pong"));
+        Assert.Equal($"{rb} pong", await NextAsync(toA));
+    }
+
+    [Fact]
     public async Task PermissionOnly_DataArrivesAsADataIndication()
     {
         await using var a = Client();
