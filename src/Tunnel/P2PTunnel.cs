@@ -44,7 +44,7 @@ public sealed class P2PTunnel : IAsyncDisposable
         _signaling = signaling;
         // 绑定 0 端口让 OS 分配;后续从反射地址中取端口
         _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
-        _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
     }
 
     public int LocalPort => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
@@ -195,7 +195,14 @@ public sealed class P2PTunnel : IAsyncDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                var r = await _udp.ReceiveAsync(ct).ConfigureAwait(false);
+                UdpReceiveResult r;
+                try { r = await _udp.ReceiveAsync(ct).ConfigureAwait(false); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset
+                                               || ex.SocketErrorCode == SocketError.ConnectionAborted)
+                {
+                    // 向失效候选打洞后的 ICMP 端口不可达会作为 ConnectionReset 出现在下一次接收上;忽略并继续接收
+                    continue;
+                }
                 if (!PacketProtocol.TryParse(r.Buffer, out var type, out var payload)) continue;
 
                 // Hello 的 payload 是对端 peerId(UTF8),用它直接定位 peer,避免公网 NAT 下各对端地址都相同而串线

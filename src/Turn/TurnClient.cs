@@ -356,7 +356,8 @@ public sealed class TurnClient : IAsyncDisposable
                 // Windows reports an ICMP unreachable for an earlier send as a reset on the next
                 // receive; it ends only that receive, not the loop.
                 try { result = await _udp.ReceiveAsync(ct).ConfigureAwait(false); }
-                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset
+                                              || e.SocketErrorCode == SocketError.ConnectionAborted) { continue; }
                 // Relayed traffic and STUN responses only ever arrive from the TURN server.
                 if (!result.RemoteEndPoint.Equals(_server)) continue;
                 var buf = result.Buffer;

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
 using LanTunnel.Services;
 using Xunit;
 
@@ -36,6 +38,28 @@ public class RoomTests : IAsyncLifetime
 
         await b.DisposeAsync();
         await a.WaitAsync<Removed>(r => r.PeerId == "bob");
+    }
+
+    [Fact]
+    public async Task ConnectedMembers_StopExchangingHellos()
+    {
+        // 计数本机发出的 Hello(协议头 "LTNL"、版本 1、类型 0x01)
+        Signaling.Nft("table inet lantunnel_test {\n counter hellos {}\n chain output {\n type filter hook output priority 0;\n meta l4proto udp @th,64,32 0x4C544E4C @th,96,16 0x0101 counter name hellos\n }\n}\n");
+        try
+        {
+            await using var a = await Member.StartAsync(_url, "r", "alice", create: true);
+            await using var b = await Member.StartAsync(_url, "r", "bob", create: false);
+            await a.WaitAsync<TunnelService.PeerStatus>(s => s.Connected);
+            await b.WaitAsync<TunnelService.PeerStatus>(s => s.Connected);
+            await Task.Delay(2000);
+            var nft = Process.Start(new ProcessStartInfo("nft", "list counter inet lantunnel_test hellos") { RedirectStandardOutput = true })!;
+            var packets = long.Parse(Regex.Match(await nft.StandardOutput.ReadToEndAsync(), @"packets (\d+)").Groups[1].Value);
+            Assert.InRange(packets, 1, 100);
+        }
+        finally
+        {
+            Signaling.Nft("delete table inet lantunnel_test");
+        }
     }
 
     [Fact]
