@@ -174,6 +174,9 @@ public sealed class SignalingClient : IAsyncDisposable
     {
         var buffer = new byte[8 * 1024];
         var sb = new StringBuilder();
+        // 解码器保留跨块/跨帧被截断的多字节字符,直到下一块补齐
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         string reason = "连接关闭";
         try
         {
@@ -185,7 +188,7 @@ public sealed class SignalingClient : IAsyncDisposable
                     reason = "服务器关闭连接";
                     break;
                 }
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, flush: result.EndOfMessage));
                 if (!result.EndOfMessage) continue;
 
                 var json = sb.ToString();
@@ -265,7 +268,6 @@ public sealed class SignalingClient : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _userClosing = true;
-        _internalCts.Cancel();
         if (_ws != null)
         {
             try
@@ -279,6 +281,8 @@ public sealed class SignalingClient : IAsyncDisposable
             catch { }
             _ws.Dispose();
         }
+        // 先完成关闭握手再取消接收:取消挂起的接收会中止套接字,关闭帧就发不出去了
+        _internalCts.Cancel();
         if (_receiveLoop != null)
         {
             try { await _receiveLoop; } catch { }
