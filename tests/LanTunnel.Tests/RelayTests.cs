@@ -79,7 +79,10 @@ public class RelayTests
     }
 
     [Fact]
-    public async Task Channels_CarryDataBothWays()
+    public Task Channels_CarryDataBothWays() => BindThenExchangeAsync(TimeSpan.Zero);
+
+    /// <summary>两个客户端互相许可并绑定通道,等待 wait 后双向各发一条数据。</summary>
+    private static async Task BindThenExchangeAsync(TimeSpan wait)
     {
         await using var a = Client();
         await using var b = Client();
@@ -90,6 +93,7 @@ public class RelayTests
         Assert.True(await a.CreatePermissionAsync(rb) && await a.ChannelBindAsync(rb));
         Assert.True(await b.CreatePermissionAsync(ra) && await b.ChannelBindAsync(ra));
 
+        await Task.Delay(wait);
         await a.SendToPeerAsync(rb, Encoding.UTF8.GetBytes("ping"));
         Assert.Equal($"{ra} ping", await NextAsync(toB));
         await b.SendToPeerAsync(ra, Encoding.UTF8.GetBytes("pong"));
@@ -117,23 +121,7 @@ public class RelayTests
 
     /// <summary>按 turnserver.conf,通道绑定 280 秒、nonce 60 秒后过期;约 5 分钟。</summary>
     [Fact]
-    public async Task Channels_OutliveTheirLifetime_AcrossAStaleNonce()
-    {
-        await using var a = Client();
-        await using var b = Client();
-        var ra = (await a.AllocateAsync())!;
-        var rb = (await b.AllocateAsync())!;
-        var toA = Received(a);
-        var toB = Received(b);
-        Assert.True(await a.CreatePermissionAsync(rb) && await a.ChannelBindAsync(rb));
-        Assert.True(await b.CreatePermissionAsync(ra) && await b.ChannelBindAsync(ra));
-
-        await Task.Delay(TimeSpan.FromSeconds(290));
-        await a.SendToPeerAsync(rb, Encoding.UTF8.GetBytes("ping"));
-        Assert.Equal($"{ra} ping", await NextAsync(toB));
-        await b.SendToPeerAsync(ra, Encoding.UTF8.GetBytes("pong"));
-        Assert.Equal($"{rb} pong", await NextAsync(toA));
-    }
+    public Task Channels_OutliveTheirLifetime_AcrossAStaleNonce() => BindThenExchangeAsync(TimeSpan.FromSeconds(290));
 
     [Fact]
     public async Task PermissionOnly_DataArrivesAsADataIndication()
