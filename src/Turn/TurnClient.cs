@@ -189,7 +189,7 @@ public sealed class TurnClient : IAsyncDisposable
         if (RelayedAddress is not null)
         {
             // IsAllocated must flip before the loops start, because ReceiveWithRetryAsync switches
-            // to the queue once it is true.
+            // to the per-transaction entries once it is true.
             IsAllocated = true;
             // Start receive loop AFTER allocation (avoid racing the blocking
             // ReceiveWithRetryAsync that's still collecting the Allocate response)
@@ -219,7 +219,7 @@ public sealed class TurnClient : IAsyncDisposable
         RandomNumberGenerator.Fill(txnId);
         var attrs = new List<(ushort type, byte[] value)>
         {
-            ((ushort)0x0012, EncodeXorPeerAddress(peer)) // XOR-PEER-ADDRESS
+            (0x0012, EncodeXorPeerAddress(peer)) // XOR-PEER-ADDRESS
         };
         var req = BuildAuthMessage(0x0008, txnId, attrs);
         await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
@@ -267,12 +267,12 @@ public sealed class TurnClient : IAsyncDisposable
         if (!IsAllocated) return false;
         // Already-bound peers return at once without a new transaction, unless the refresh loop
         // renews their binding.
-        if (_peerToChannel.TryGetValue(peer, out var ch0) && !renew) return true;
+        if (_peerToChannel.TryGetValue(peer, out var boundChannel) && !renew) return true;
 
         // Assign sequential channel numbers per RFC 5766 (0x4000-0x7FFF range); a renewal keeps its
         // number.  Binds to different peers run concurrently, so the number is taken atomically, and
         // it is consumed even if the bind fails, so failures also use up channel numbers.
-        var channel = ch0 != 0 ? ch0 : (ushort)(Interlocked.Increment(ref _nextChannel) - 1);
+        var channel = boundChannel != 0 ? boundChannel : (ushort)(Interlocked.Increment(ref _nextChannel) - 1);
 
         var txnId = new byte[12];
         RandomNumberGenerator.Fill(txnId);
@@ -281,8 +281,8 @@ public sealed class TurnClient : IAsyncDisposable
 
         var attrs = new List<(ushort type, byte[] value)>
         {
-            ((ushort)0x000C, channelAttr),
-            ((ushort)0x0012, EncodeXorPeerAddress(peer))
+            (0x000C, channelAttr),
+            (0x0012, EncodeXorPeerAddress(peer))
         };
         var req = BuildAuthMessage(0x0009, txnId, attrs);
         await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
@@ -343,9 +343,9 @@ public sealed class TurnClient : IAsyncDisposable
     //  Background receive loop: splits ChannelData vs STUN messages.
     //  ChannelData (first byte 0x40-0x7f) goes straight to OnDataReceived
     //  so callers don't have to parse framing.  Data Indications are unpacked
-    //  to OnDataReceived too; all other STUN responses go to the response
-    //  queue so Allocate / CreatePermission / ChannelBind / Refresh can
-    //  still parse them.
+    //  to OnDataReceived too; all other STUN responses complete their
+    //  transaction's entry so Allocate / CreatePermission / ChannelBind /
+    //  Refresh can still parse them.
     private async Task RecvLoopAsync(CancellationToken ct)
     {
         try
@@ -421,7 +421,7 @@ public sealed class TurnClient : IAsyncDisposable
                 BinaryPrimitives.WriteUInt32BigEndian(lifetimeVal, 600); // 10 min
                 var attrs = new List<(ushort type, byte[] value)>
                 {
-                    ((ushort)0x000D, lifetimeVal) // LIFETIME = 600
+                    (0x000D, lifetimeVal) // LIFETIME = 600
                 };
                 var req = BuildAuthMessage(0x0004, txnId, attrs);
                 await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
