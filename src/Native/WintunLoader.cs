@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using LanTunnel.Tun;
 
 namespace LanTunnel.Native;
@@ -13,7 +14,7 @@ public static class WintunLoader
     /// The delegate is held in a static field so the garbage collector does not collect it while
     /// native code still calls back through it.
     /// </summary>
-    private static LanTunnel.Tun.WintunDriver.LoggerCallback? _pinnedLogger;
+    private static WintunDriver.LoggerCallback? _pinnedLogger;
 
     private static string DllPath => Path.Combine(AppContext.BaseDirectory, "wintun.dll");
 
@@ -49,25 +50,25 @@ public static class WintunLoader
     /// </summary>
     public static bool TryLoad()
     {
-        return System.Runtime.InteropServices.NativeLibrary.TryLoad("wintun.dll", out _);
+        return NativeLibrary.TryLoad("wintun.dll", out _);
     }
 
     /// <summary>注册 Wintun 内部日志回调,诊断握手。</summary>
     public static void TrySetLogger(Action<string> log)
     {
         if (!TryLoad()) return;
-        _pinnedLogger = (level, timestamp, contextLpStr, context) =>
+        _pinnedLogger = (level, timestamp, message, context) =>
         {
             // Null message pointers are ignored, and exceptions are swallowed so none escape into
             // native code.
-            if (contextLpStr == IntPtr.Zero) return;
+            if (message == IntPtr.Zero) return;
             try
             {
-                var msg = System.Runtime.InteropServices.Marshal.PtrToStringUni(contextLpStr) ?? "";
+                var msg = Marshal.PtrToStringUni(message) ?? "";
                 log($"L{level}: {msg}");
             }
             catch { }
         };
-        LanTunnel.Tun.WintunDriver.WintunSetLogger(_pinnedLogger);
+        WintunDriver.WintunSetLogger(_pinnedLogger);
     }
 }

@@ -11,7 +11,7 @@ public static class WintunDriver
     private const string Dll = "wintun.dll";
 
     // Wintun 日志回调(signature 必须与 exe 侧注册的委托一致)
-    public delegate void LoggerCallback(int Level, long Timestamp, IntPtr ContextLpStr, IntPtr Context);
+    public delegate void LoggerCallback(int Level, long Timestamp, IntPtr Message, IntPtr Context);
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
     public static extern bool WintunSetLogger(LoggerCallback NewLogger);
 
