@@ -33,8 +33,8 @@ public partial class App : Application
         }
         if (!createdNew)
         {
-            System.Windows.MessageBox.Show("SquadLAN 已在运行,请查看任务栏右下角托盘或已打开的窗口。", "SquadLAN",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("SquadLAN 已在运行,请查看任务栏右下角托盘或已打开的窗口。", "SquadLAN",
+                MessageBoxButton.OK, MessageBoxImage.Information);
             Shutdown();
             return;
         }
@@ -92,9 +92,9 @@ public partial class App : Application
     {
         try
         {
-            var dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SquadLAN");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SquadLAN");
             Directory.CreateDirectory(dir);
-            var text = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{source}]{System.Environment.NewLine}{ex}{System.Environment.NewLine}{new string('-', 60)}{System.Environment.NewLine}";
+            var text = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{source}]{Environment.NewLine}{ex}{Environment.NewLine}{new string('-', 60)}{Environment.NewLine}";
             File.AppendAllText(Path.Combine(dir, "crash.log"), text);
         }
         catch { }

@@ -1,5 +1,7 @@
 using System.IO;
+using System.Text;
 using System.Text.Json;
+using System.Threading.Channels;
 
 namespace LanTunnel.Services;
 
@@ -81,11 +83,11 @@ public sealed class TurnSettings
 /// </summary>
 public static class FileLogger
 {
-    private static readonly System.Threading.Channels.Channel<string> _queue =
-        System.Threading.Channels.Channel.CreateBounded<string>(
-            new System.Threading.Channels.BoundedChannelOptions(8192)
+    private static readonly Channel<string> _queue =
+        Channel.CreateBounded<string>(
+            new BoundedChannelOptions(8192)
             {
-                FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest
+                FullMode = BoundedChannelFullMode.DropOldest
             });
 
     private const long MaxBytes = 5 * 1024 * 1024;       // rotate when exceeded
@@ -98,7 +100,7 @@ public static class FileLogger
 
     private static async Task WriteLoopAsync()
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         while (await _queue.Reader.WaitToReadAsync().ConfigureAwait(false))
         {
             sb.Clear();
@@ -124,7 +126,7 @@ public static class FileLogger
             if (File.Exists(old)) File.Delete(old);
             File.Move(_path, old);
         }
-        File.AppendAllText(_path, batch, System.Text.Encoding.UTF8);
+        File.AppendAllText(_path, batch, Encoding.UTF8);
     }
 
     private static string ResolvePath()

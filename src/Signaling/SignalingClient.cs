@@ -1,37 +1,38 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Channels;
 
 namespace LanTunnel.Signaling;
 
 public sealed class Endpoint
 {
-    [System.Text.Json.Serialization.JsonPropertyName("ip")] public string Ip { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("port")] public int Port { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("ip")] public string Ip { get; set; } = "";
+    [JsonPropertyName("port")] public int Port { get; set; }
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
 }
 
 public sealed class SignalingMessage
 {
-    [System.Text.Json.Serialization.JsonPropertyName("type")] public string Type { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("room")] public string? Room { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("peer_id")] public string? PeerId { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("password")] public string? Password { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("peer_index")] public int? PeerIndex { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("from_index")] public int? FromIndex { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("peers")] public List<PeerInfo>? Peers { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("from")] public string? From { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("with")] public string? With { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("endpoints")] public List<Endpoint>? Endpoints { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("reason")] public string? Reason { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("text")] public string? Text { get; set; }
+    [JsonPropertyName("type")] public string Type { get; set; } = "";
+    [JsonPropertyName("room")] public string? Room { get; set; }
+    [JsonPropertyName("peer_id")] public string? PeerId { get; set; }
+    [JsonPropertyName("password")] public string? Password { get; set; }
+    [JsonPropertyName("peer_index")] public int? PeerIndex { get; set; }
+    [JsonPropertyName("from_index")] public int? FromIndex { get; set; }
+    [JsonPropertyName("peers")] public List<PeerInfo>? Peers { get; set; }
+    [JsonPropertyName("from")] public string? From { get; set; }
+    [JsonPropertyName("with")] public string? With { get; set; }
+    [JsonPropertyName("endpoints")] public List<Endpoint>? Endpoints { get; set; }
+    [JsonPropertyName("reason")] public string? Reason { get; set; }
+    [JsonPropertyName("text")] public string? Text { get; set; }
 }
 
 public sealed class PeerInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("peer_id")] public string PeerId { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("peer_index")] public int PeerIndex { get; set; }
+    [JsonPropertyName("peer_id")] public string PeerId { get; set; } = "";
+    [JsonPropertyName("peer_index")] public int PeerIndex { get; set; }
 }
 
 public sealed class SignalingEvent
