@@ -215,17 +215,10 @@ public sealed class TurnClient : IAsyncDisposable
 
         Log?.Invoke($"[turn] CreatePermission: 对端 relay 地址 {peer}");
 
-        var txnId = new byte[12];
-        RandomNumberGenerator.Fill(txnId);
-        var attrs = new List<(ushort type, byte[] value)>
+        var resp = await SendAuthRequestAsync(0x0008, new List<(ushort type, byte[] value)>
         {
             (0x0012, EncodeXorPeerAddress(peer)) // XOR-PEER-ADDRESS
-        };
-        var req = BuildAuthMessage(0x0008, txnId, attrs);
-        await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
-
-        var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
-        resp = await RetryOnStaleNonceAsync(resp, 0x0008, attrs, ct).ConfigureAwait(false);
+        }, ct).ConfigureAwait(false);
         if (resp is null) { Log?.Invoke("[turn] CreatePermission 无响应(超时)"); return false; }
         var msgType = ParseMessageType(resp);
         // 0x0108 is CreatePermission success; anything else, including an empty buffer, goes
@@ -274,21 +267,14 @@ public sealed class TurnClient : IAsyncDisposable
         // it is consumed even if the bind fails, so failures also use up channel numbers.
         var channel = boundChannel != 0 ? boundChannel : (ushort)(Interlocked.Increment(ref _nextChannel) - 1);
 
-        var txnId = new byte[12];
-        RandomNumberGenerator.Fill(txnId);
         var channelAttr = new byte[4];
         BinaryPrimitives.WriteUInt16BigEndian(channelAttr, channel);
 
-        var attrs = new List<(ushort type, byte[] value)>
+        var resp = await SendAuthRequestAsync(0x0009, new List<(ushort type, byte[] value)>
         {
             (0x000C, channelAttr),
             (0x0012, EncodeXorPeerAddress(peer))
-        };
-        var req = BuildAuthMessage(0x0009, txnId, attrs);
-        await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
-
-        var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
-        resp = await RetryOnStaleNonceAsync(resp, 0x0009, attrs, ct).ConfigureAwait(false);
+        }, ct).ConfigureAwait(false);
         // 0x0109 is ChannelBind success; the maps are filled only after the server accepts, so the
         // receive loop never maps an unconfirmed channel.
         if (resp is not null && ParseMessageType(resp) == 0x0109)
@@ -415,18 +401,12 @@ public sealed class TurnClient : IAsyncDisposable
                 // Refreshing every 4 minutes stays inside the 600s lifetime requested below and the
                 // server's fixed 300s permission lifetime.
                 await Task.Delay(TimeSpan.FromMinutes(4), ct).ConfigureAwait(false);
-                var txnId = new byte[12];
-                RandomNumberGenerator.Fill(txnId);
                 var lifetimeVal = new byte[4];
                 BinaryPrimitives.WriteUInt32BigEndian(lifetimeVal, 600); // 10 min
-                var attrs = new List<(ushort type, byte[] value)>
+                var resp = await SendAuthRequestAsync(0x0004, new List<(ushort type, byte[] value)>
                 {
                     (0x000D, lifetimeVal) // LIFETIME = 600
-                };
-                var req = BuildAuthMessage(0x0004, txnId, attrs);
-                await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
-                var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
-                resp = await RetryOnStaleNonceAsync(resp, 0x0004, attrs, ct).ConfigureAwait(false);
+                }, ct).ConfigureAwait(false);
                 // Only an explicit 0x0114 error is logged; a timeout is ignored and retried next
                 // cycle.
                 if (resp is not null && ParseMessageType(resp) == 0x0114)
@@ -566,20 +546,25 @@ public sealed class TurnClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// A 438 Stale Nonce reply carries the server's new nonce: it is stored and the request sent once
-    /// more, signed with it.  Any other reply is returned as it is.
+    /// Sends an authenticated request after allocation and returns its reply, or null on timeout.
+    /// A 438 Stale Nonce reply carries the server's new nonce: it is stored and the request sent
+    /// once more, signed with it.
     /// </summary>
-    private async Task<byte[]?> RetryOnStaleNonceAsync(byte[]? resp, ushort msgType,
-        List<(ushort type, byte[] value)> attrs, CancellationToken ct)
+    private async Task<byte[]?> SendAuthRequestAsync(ushort msgType, List<(ushort type, byte[] value)> attrs,
+        CancellationToken ct)
     {
-        if (resp is null || ParseErrorCode(resp).code != 438 || ParseAttribute(resp, 0x0015) is not { } nonce)
-            return resp;
-        _serverNonce = nonce;
-        var txnId = new byte[12];
-        RandomNumberGenerator.Fill(txnId);
-        var req = BuildAuthMessage(msgType, txnId, attrs);
-        await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
-        return await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
+        for (var attempt = 0; ; attempt++)
+        {
+            var txnId = new byte[12];
+            RandomNumberGenerator.Fill(txnId);
+            var req = BuildAuthMessage(msgType, txnId, attrs);
+            await _udp.SendAsync(req, req.Length, _server).ConfigureAwait(false);
+            var resp = await ReceiveWithRetryAsync(_udp, txnId, ct, timeoutMs: 5000).ConfigureAwait(false);
+            if (attempt > 0 || resp is null || ParseErrorCode(resp).code != 438
+                || ParseAttribute(resp, 0x0015) is not { } nonce)
+                return resp;
+            _serverNonce = nonce;
+        }
     }
 
     private static bool TxnMatches(byte[] buf, byte[] txnId)
